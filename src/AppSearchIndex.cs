@@ -278,7 +278,7 @@ namespace customMenu
             foreach (var keyword in ExcludedKeywords)
             {
                 // This is a substring match, so "setup" also excludes a name like "MySetupTool".
-                if (name!.Contains(keyword, StringComparison.OrdinalIgnoreCase)) return true;
+                if (name.Contains(keyword, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
@@ -427,7 +427,7 @@ namespace customMenu
             persistFile = null;
             if (link is not null)
             {
-                try { System.Runtime.InteropServices.Marshal.ReleaseComObject(link); }
+                try { Marshal.ReleaseComObject(link); }
                 catch { }
                 link = null;
             }
